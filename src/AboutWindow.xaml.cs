@@ -17,7 +17,7 @@ public partial class AboutWindow : Window
         ConfigPathText.Text = "config.json beside TaskbarLauncher.exe";
 
         // A blank or whitespace-only address leaves the line as plain text with no click handler.
-        if (string.IsNullOrWhiteSpace(AppInfo.ProjectWebSiteUrl))
+        if (string.IsNullOrWhiteSpace(AppInfo.GiveawaySiteUrl))
         {
             ProjectSiteText.Text = "Project giveaway site link will be added after review.";
         }
@@ -26,7 +26,7 @@ public partial class AboutWindow : Window
             ProjectSiteText.Text = "";
 
             ProjectSiteText.Cursor = Cursors.Hand;
-            ProjectSiteText.MouseLeftButtonUp += (_, _) => OpenUrl(AppInfo.ProjectWebSiteUrl);
+            ProjectSiteText.MouseLeftButtonUp += (_, _) => OpenUrl(AppInfo.GiveawaySiteUrl);
         }
     }
 

@@ -760,10 +760,10 @@ public partial class MainWindow : Window
             : HotkeyService.Normalize(HotkeyBox.Text.Trim());
         controller.Config.DisplayMode = DisplayModeBox.SelectedItem is LauncherDisplayMode displayMode
             ? displayMode
-            : LauncherDisplayMode.List;
+            : LauncherDisplayMode.SmallIconWithText;
         controller.Config.ThemeScheme = ThemeSchemeBox.SelectedItem is LauncherThemeScheme themeScheme
             ? themeScheme
-            : LauncherThemeScheme.LightBlue;
+            : LauncherThemeScheme.GarveLio;
 
         ApplyCurrentItem();
     }
@@ -2144,7 +2144,7 @@ public partial class MainWindow : Window
 
         switch (displayMode)
         {
-            case LauncherDisplayMode.IconOnly:
+            case LauncherDisplayMode.LargeIconOnly:
                 var iconOnlyImage = IconService.GetIcon(item, true);
                 if (iconOnlyImage is not null)
                 {
@@ -2163,7 +2163,7 @@ public partial class MainWindow : Window
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 };
             case LauncherDisplayMode.CompactList:
-            case LauncherDisplayMode.List:
+            case LauncherDisplayMode.SmallIconWithText:
             default:
                 var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
                 // LargeIconWithText also uses this branch. Only that mode asks IconService for the

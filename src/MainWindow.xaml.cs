@@ -1000,7 +1000,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static bool CanOpenContainingFolder(LauncherItem item)
+    internal static bool CanOpenContainingFolder(LauncherItem item)
     {
         return item.Type is LauncherItemType.App or LauncherItemType.File &&
                !string.IsNullOrWhiteSpace(item.Target);
@@ -2130,7 +2130,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private static FrameworkElement CreatePreviewControl(LauncherItem item, LauncherDisplayMode displayMode)
+    internal static FrameworkElement CreatePreviewControl(LauncherItem item, LauncherDisplayMode displayMode)
     {
         if (item.Type == LauncherItemType.Menu)
         {

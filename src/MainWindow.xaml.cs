@@ -753,11 +753,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        // A blank hotkey box falls back to Ctrl+Alt+Space. Any other text goes through
-        // HotkeyService.Normalize, and exceptions from it reach Save_Click's catch.
-        controller.Config.Hotkey = string.IsNullOrWhiteSpace(HotkeyBox.Text)
-            ? "Ctrl+Alt+Space"
-            : HotkeyService.Normalize(HotkeyBox.Text.Trim());
         controller.Config.DisplayMode = DisplayModeBox.SelectedItem is LauncherDisplayMode displayMode
             ? displayMode
             : LauncherDisplayMode.SmallIconWithText;
@@ -766,6 +761,13 @@ public partial class MainWindow : Window
             : LauncherThemeScheme.GarveLio;
 
         ApplyCurrentItem();
+
+        // A blank hotkey box falls back to Ctrl+Alt+Space. Any other text goes through
+        // HotkeyService.Normalize, whose FormatException each caller catches. It runs last, so a
+        // rejected hotkey leaves the other fields applied.
+        controller.Config.Hotkey = string.IsNullOrWhiteSpace(HotkeyBox.Text)
+            ? "Ctrl+Alt+Space"
+            : HotkeyService.Normalize(HotkeyBox.Text.Trim());
     }
 
     private void HotkeyBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -1284,6 +1286,7 @@ public partial class MainWindow : Window
             controller.Config.Hotkey = previousHotkey;
             ConfigService.Save(controller.Config);
             controller.ReloadConfig();
+            RefreshView(selectedPath is null ? null : FindItemByPath(controller.Config.Items, selectedPath));
             HotkeyBox.Text = previousHotkey;
             System.Windows.MessageBox.Show($"Could not apply hotkey.\n\n{ex.Message}", "Taskbar Launcher");
             StatusText.Text = $"Hotkey was not changed. Current hotkey: {previousHotkey}";
@@ -1379,9 +1382,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The export includes unsaved edits, but nothing is written to the config file here.
-        ApplyConfigFields();
-
         using var dialog = new SaveFileDialog
         {
             Title = "Export launcher config",
@@ -1397,6 +1397,8 @@ public partial class MainWindow : Window
 
         try
         {
+            // The export includes unsaved edits, but nothing is written to the config file here.
+            ApplyConfigFields();
             var exportPath = ConfigService.ExportTo(dialog.FileName, controller.Config);
             StatusText.Text = $"Exported config to {exportPath}";
         }
@@ -1666,7 +1668,15 @@ public partial class MainWindow : Window
         }
 
         // Unsaved edits are applied first, so the check covers what is on screen.
-        ApplyConfigFields();
+        try
+        {
+            ApplyConfigFields();
+        }
+        catch (FormatException ex)
+        {
+            System.Windows.MessageBox.Show($"Could not validate targets.\n\n{ex.Message}", "Taskbar Launcher");
+            return;
+        }
 
         var issues = new List<TargetValidationIssue>();
         ValidateTargets(controller.Config.Items, [], issues);

@@ -72,15 +72,14 @@ public static class ConfigService
         }
 
         var json = File.ReadAllText(ConfigPath);
-        var loaded = JsonSerializer.Deserialize<LauncherConfig>(json, JsonOptions);
         // A file holding the JSON literal null deserializes to null and is replaced by defaults.
-        var config2 = loaded ?? CreateDefaultConfig();
+        var loaded = JsonSerializer.Deserialize<LauncherConfig>(json, JsonOptions) ?? CreateDefaultConfig();
 
-        NormalizeConfig(config2);
+        NormalizeConfig(loaded);
         // Writing back keeps the file in step with normalization, for example after recent items
         // are pruned.
-        Save(config2);
-        return config2;
+        Save(loaded);
+        return loaded;
     }
 
     public static void Save(LauncherConfig config)

@@ -3,7 +3,7 @@ using System.Drawing;
 using TaskbarLauncher.Models;
 using TaskbarLauncher.Views;
 using Forms = System.Windows.Forms;
-using Media = System.Windows;
+using Wpf = System.Windows;
 
 namespace TaskbarLauncher.Services;
 
@@ -111,7 +111,7 @@ public sealed class LauncherController : IDisposable
     {
         // Marshals onto the WPF dispatcher so the popup is created on the UI thread whichever
         // thread raises Pressed.
-        Media.Application.Current.Dispatcher.Invoke(TogglePopup);
+        Wpf.Application.Current.Dispatcher.Invoke(TogglePopup);
     }
 
     private void CreateTrayIcon()
@@ -130,14 +130,14 @@ public sealed class LauncherController : IDisposable
         notifyIcon.ContextMenuStrip.Items.Add("About", null, (_, _) => ShowAbout());
         notifyIcon.ContextMenuStrip.Items.Add("Reload Config", null, (_, _) => ReloadConfig());
         notifyIcon.ContextMenuStrip.Items.Add("Open Config Folder", null, (_, _) => ConfigService.OpenConfigFolder());
-        notifyIcon.ContextMenuStrip.Items.Add("Exit", null, (_, _) => Media.Application.Current.Shutdown());
+        notifyIcon.ContextMenuStrip.Items.Add("Exit", null, (_, _) => Wpf.Application.Current.Shutdown());
     }
 
     private static Icon LoadTrayIcon()
     {
         try
         {
-            var resource = Media.Application.GetResourceStream(
+            var resource = Wpf.Application.GetResourceStream(
                 new Uri("pack://application:,,,/Assets/TrayIcon.ico", UriKind.Absolute));
             if (resource?.Stream is null)
             {
@@ -166,7 +166,7 @@ public sealed class LauncherController : IDisposable
 
         if (!string.IsNullOrWhiteSpace(error))
         {
-            Media.MessageBox.Show(error, "Taskbar Launcher");
+            Wpf.MessageBox.Show(error, "Taskbar Launcher");
         }
     }
 
@@ -250,7 +250,7 @@ public sealed class LauncherController : IDisposable
 
         if (failures.Count > 0)
         {
-            Media.MessageBox.Show(
+            Wpf.MessageBox.Show(
                 $"Opened {opened} item(s), but {failures.Count} item(s) failed:\n\n{string.Join("\n\n", failures.Take(5))}",
                 "Taskbar Launcher");
         }
@@ -265,7 +265,7 @@ public sealed class LauncherController : IDisposable
 
         if (!string.IsNullOrWhiteSpace(error))
         {
-            Media.MessageBox.Show(error, "Taskbar Launcher");
+            Wpf.MessageBox.Show(error, "Taskbar Launcher");
         }
     }
 
@@ -400,7 +400,7 @@ public sealed class LauncherController : IDisposable
 
         foreach (var folder in folders.Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists))
         {
-            var candidate = Path.Combine(folder!, target);
+            var candidate = Path.Combine(folder, target);
             if (File.Exists(candidate))
             {
                 return candidate;

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         DisplayModeBox.SelectedItem = controller.Config.DisplayMode;
         ThemeSchemeBox.SelectedItem = controller.Config.ThemeScheme;
         LoadStartupState();
-        StatusText.Text = $"Config file: config.json beside TaskbarLauncher.exe";
+        StatusText.Text = "Config file: config.json beside TaskbarLauncher.exe";
 
         // The item is selected only if it is still in the tree. Otherwise the edit fields are
         // cleared.
